@@ -22,7 +22,7 @@ namespace VelbeNia.Tests
         }
 
         [Fact]
-        public void CryptorEngineWithHashingGivesBase64AndTheTextBack()
+        public void CryptorEngineGivesBase64AndTheTextBackAndRefusesTheUnhashedKey()
         {
             string encrypted = CryptorEngine.Encrypt("secret", true);
             Convert.FromBase64String(encrypted);
