@@ -273,7 +273,7 @@ namespace VelbeNia
 
 				try
 				{
-                    passphrase              = "YOUR_PASSPHRASE";
+                    passphrase              = ConfigurationSettings.AppSettings["Passphrase"];
                     saltvalue               = "YOUR_SALT";
                     saltalgoritham          = "SHA1";
                     no_of_blocks_get_used_in_encryption = 27;
@@ -381,7 +381,7 @@ namespace VelbeNia
 			{
 				pTextToDecrypt    =    CommonBL.Replace(pTextToDecrypt.Trim(),"~`~`~","+");
 
-                passphrase              = "YOUR_PASSPHRASE";
+                passphrase              = ConfigurationSettings.AppSettings["Passphrase"];
                 saltvalue               = "YOUR_SALT";
                 saltalgoritham          = "SHA1";
                 no_of_blocks_get_used_in_encryption = 27;
@@ -419,6 +419,8 @@ namespace VelbeNia
 				string exec;
 				exec=ex.ToString();          
 				exec=exec.ToString();
+				// the stream failed in Read: closing it in finally would run its final block again and throw
+				objncryptostream=null;
 
                 return string.Empty;
 			}
@@ -468,8 +470,14 @@ namespace VelbeNia
             SqlCommand cm = new SqlCommand("Select GetDate()", Cn);
 
             Cn.Open();
-            cDtTime = cm.ExecuteScalar().ToString(); 
-            Cn.Close();
+            try
+            {
+                cDtTime = cm.ExecuteScalar().ToString(); 
+            }
+            finally
+            {
+                Cn.Close();
+            }
            
             return cDtTime;
         }

@@ -13,7 +13,7 @@ namespace VelbeNia
             byte[] toEncryptArray = System.Text.Encoding.UTF8.GetBytes(toEncrypt);
 
             System.Configuration.AppSettingsReader settingsReader = new System.Configuration.AppSettingsReader();
-            string key = "YOUR_KEY";
+            string key = (string)settingsReader.GetValue("SecurityKey", typeof(String));
 
             if (useHashing)
             {
@@ -43,7 +43,7 @@ namespace VelbeNia
             byte[] toEncryptArray = Convert.FromBase64String(cipherString);
 
             System.Configuration.AppSettingsReader settingsReader = new System.Configuration.AppSettingsReader();
-            string key = "YOUR_KEY";
+            string key = (string)settingsReader.GetValue("SecurityKey", typeof(String));
 
             if (useHashing)
             {

@@ -25,7 +25,7 @@ namespace VelbeNia.Tests
         public void CryptorEngineGivesBase64AndTheTextBackAndRefusesTheUnhashedKey()
         {
             string encrypted = CryptorEngine.Encrypt("secret", true);
-            Convert.FromBase64String(encrypted);
+            Assert.Equal("bonumEg107A=", encrypted);
             Assert.Equal("secret", CryptorEngine.Decrypt(encrypted, true));
             Assert.ThrowsAny<CryptographicException>(() => CryptorEngine.Encrypt("secret", false));
         }
@@ -33,11 +33,11 @@ namespace VelbeNia.Tests
         [Fact]
         public void CommonBLEncryptHidesPlusAndDecryptTurnsItBack()
         {
-            string encrypted = CommonBL.Encrypt("text a");
-            Assert.Contains("~`~`~", encrypted);
-            Assert.DoesNotContain("+", encrypted);
-            Assert.Equal("text a", CommonBL.Decrypt(encrypted));
+            string encrypted = CommonBL.Encrypt("text c");
+            Assert.Equal("3EJnO4hGsAHHs4UR2~`~`~dj0g==", encrypted);
+            Assert.Equal("text c", CommonBL.Decrypt(encrypted));
             Assert.Equal(string.Empty, CommonBL.Decrypt("not its output!"));
+            Assert.Equal(string.Empty, CommonBL.Decrypt("not its output"));
         }
 
         [Fact]
