@@ -254,10 +254,10 @@ namespace VelbeNia
 		{
 			string passphrase				= string.Empty;
             string saltvalue				= string.Empty;
-            string saltalgoritham		       = string.Empty;
+            string hash_algorithm		       = string.Empty;
             string initialvector			   = string.Empty;
 			string strReturn                   = string.Empty;
-			int no_of_blocks_get_used_in_encryption  	= 0;
+			int password_iterations  	= 0;
 			int keysize		= 0;
 
 			byte[]						initialvector_bytes;
@@ -267,16 +267,16 @@ namespace VelbeNia
 			byte[]						encrypted_bytes;
 			PasswordDeriveBytes			objpasswordderivebytes			= null;
 			RijndaelManaged objrijndaelmanaged		= null;
-			ICryptoTransform			objCryptofrom					= null;
-			CryptoStream				objncryptostream				= null;
+			ICryptoTransform			objcryptotransform					= null;
+			CryptoStream				objcryptostream				= null;
 			MemoryStream				objmemorystream				= null;
 
 				try
 				{
                     passphrase              = ConfigurationSettings.AppSettings["Passphrase"];
                     saltvalue               = "YOUR_SALT";
-                    saltalgoritham          = "SHA1";
-                    no_of_blocks_get_used_in_encryption = 27;
+                    hash_algorithm          = "SHA1";
+                    password_iterations = 27;
                     initialvector = "YOUR_IV_16_CHARS";
                     keysize = 256;
 
@@ -285,29 +285,29 @@ namespace VelbeNia
 					saltvalue_bytes=System.Text.Encoding.ASCII.GetBytes(saltvalue);
 					texttoencrypt_bytes=System.Text.Encoding.UTF8.GetBytes(pTextToEncrypt);
 
-					objpasswordderivebytes=new PasswordDeriveBytes(passphrase, saltvalue_bytes, saltalgoritham, no_of_blocks_get_used_in_encryption);
+					objpasswordderivebytes=new PasswordDeriveBytes(passphrase, saltvalue_bytes, hash_algorithm, password_iterations);
 					key_bytes=objpasswordderivebytes.GetBytes(keysize/8);
 
 					objrijndaelmanaged=new RijndaelManaged();
 					objrijndaelmanaged.Mode=CipherMode.CBC;
                    
 
-					objCryptofrom=objrijndaelmanaged.CreateEncryptor(key_bytes, initialvector_bytes);
+					objcryptotransform=objrijndaelmanaged.CreateEncryptor(key_bytes, initialvector_bytes);
 
                     objmemorystream = new MemoryStream();
-                    objncryptostream = new CryptoStream(objmemorystream, objCryptofrom, CryptoStreamMode.Write);
+                    objcryptostream = new CryptoStream(objmemorystream, objcryptotransform, CryptoStreamMode.Write);
 
-					objncryptostream.Write(texttoencrypt_bytes, 0, texttoencrypt_bytes.Length);
+					objcryptostream.Write(texttoencrypt_bytes, 0, texttoencrypt_bytes.Length);
 
-					objncryptostream.FlushFinalBlock();
+					objcryptostream.FlushFinalBlock();
 
 					encrypted_bytes=objmemorystream.ToArray();
 
 					objmemorystream.Close();
 					objmemorystream=null;
 
-					objncryptostream.Close();
-					objncryptostream=null;
+					objcryptostream.Close();
+					objcryptostream=null;
 
 					strReturn = System.Convert.ToBase64String(encrypted_bytes);
 
@@ -330,15 +330,15 @@ namespace VelbeNia
 						objrijndaelmanaged=null;
 					}
 
-					if (objCryptofrom != null)
+					if (objcryptotransform != null)
 					{
-						objCryptofrom=null;
+						objcryptotransform=null;
 					}
 
-					if (objncryptostream != null)
+					if (objcryptostream != null)
 					{
-						objncryptostream.Close();
-						objncryptostream=null;
+						objcryptostream.Close();
+						objcryptostream=null;
 					}
 
 					if (objmemorystream != null)
@@ -357,11 +357,11 @@ namespace VelbeNia
 			string			TextToDecrypt			=	string.Empty;
             string          passphrase              =   string.Empty;
             string          saltvalue               =   string.Empty;
-            string          saltalgoritham          =   string.Empty;
+            string          hash_algorithm          =   string.Empty;
             string          initialvector           =   string.Empty;
             string          strReturn               =   string.Empty;
 
-			int				no_of_blocks_get_used_in_encryption  	= 0;
+			int				password_iterations  	= 0;
 			int				keysize					= 0;
 			int				bytecount				= 0;
 			
@@ -373,8 +373,8 @@ namespace VelbeNia
 
 			PasswordDeriveBytes			objpasswordderivebytes			= null;
 			RijndaelManaged				objrijndaelmanaged				= null;
-			ICryptoTransform			objCryptofrom					= null;
-			CryptoStream				objncryptostream				= null;
+			ICryptoTransform			objcryptotransform					= null;
+			CryptoStream				objcryptostream				= null;
 			MemoryStream				objmemorystream				= null;
 
 			try
@@ -383,8 +383,8 @@ namespace VelbeNia
 
                 passphrase              = ConfigurationSettings.AppSettings["Passphrase"];
                 saltvalue               = "YOUR_SALT";
-                saltalgoritham          = "SHA1";
-                no_of_blocks_get_used_in_encryption = 27;
+                hash_algorithm          = "SHA1";
+                password_iterations = 27;
                 initialvector = "YOUR_IV_16_CHARS";
                 keysize = 256;
 
@@ -392,23 +392,23 @@ namespace VelbeNia
 				saltvalue_bytes=System.Text.Encoding.ASCII.GetBytes(saltvalue);
         
 				bytes_to_decrypt=Convert.FromBase64String(pTextToDecrypt);
-				objpasswordderivebytes=new PasswordDeriveBytes(passphrase, saltvalue_bytes, saltalgoritham, no_of_blocks_get_used_in_encryption);
+				objpasswordderivebytes=new PasswordDeriveBytes(passphrase, saltvalue_bytes, hash_algorithm, password_iterations);
 				key_bytes=objpasswordderivebytes.GetBytes(keysize/8);
 
 				objrijndaelmanaged=new RijndaelManaged();
 				objrijndaelmanaged.Mode=CipherMode.CBC;
 
-				objCryptofrom=objrijndaelmanaged.CreateDecryptor(key_bytes, initialvector_bytes);
+				objcryptotransform=objrijndaelmanaged.CreateDecryptor(key_bytes, initialvector_bytes);
 				objmemorystream=new MemoryStream(bytes_to_decrypt);
 
-				objncryptostream=new CryptoStream(objmemorystream,objCryptofrom,CryptoStreamMode.Read);
+				objcryptostream=new CryptoStream(objmemorystream,objcryptotransform,CryptoStreamMode.Read);
 				decrypted_bytes=new byte[bytes_to_decrypt.Length];
 
-				bytecount=objncryptostream.Read(decrypted_bytes,0,decrypted_bytes.Length);
+				bytecount=objcryptostream.Read(decrypted_bytes,0,decrypted_bytes.Length);
 				objmemorystream.Close();
 				objmemorystream=null;
-				objncryptostream.Close();
-				objncryptostream=null;
+				objcryptostream.Close();
+				objcryptostream=null;
 
 				strReturn=System.Text.Encoding.UTF8.GetString(decrypted_bytes,0,bytecount);
 				return strReturn;
@@ -420,7 +420,7 @@ namespace VelbeNia
 				exec=ex.ToString();          
 				exec=exec.ToString();
 				// the stream failed in Read: closing it in finally would run its final block again and throw
-				objncryptostream=null;
+				objcryptostream=null;
 
                 return string.Empty;
 			}
@@ -436,15 +436,15 @@ namespace VelbeNia
 					objrijndaelmanaged=null;
 				}
 
-				if (objCryptofrom != null)
+				if (objcryptotransform != null)
 				{
-					objCryptofrom=null;
+					objcryptotransform=null;
 				}
 
-				if (objncryptostream != null)
+				if (objcryptostream != null)
 				{
-					objncryptostream.Close();
-					objncryptostream=null;
+					objcryptostream.Close();
+					objcryptostream=null;
 				}
 
 				if (objmemorystream != null)

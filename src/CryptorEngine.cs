@@ -40,7 +40,7 @@ namespace VelbeNia
         public static string Decrypt(string cipherString, bool useHashing)
         {
             byte[] keyArray;
-            byte[] toEncryptArray = Convert.FromBase64String(cipherString);
+            byte[] toDecryptArray = Convert.FromBase64String(cipherString);
 
             System.Configuration.AppSettingsReader settingsReader = new System.Configuration.AppSettingsReader();
             string key = (string)settingsReader.GetValue("SecurityKey", typeof(String));
@@ -60,7 +60,7 @@ namespace VelbeNia
             tdes.Padding = PaddingMode.PKCS7;
 
             ICryptoTransform cTransform = tdes.CreateDecryptor();
-            byte[] resultArray = cTransform.TransformFinalBlock(toEncryptArray, 0,toEncryptArray.Length);
+            byte[] resultArray = cTransform.TransformFinalBlock(toDecryptArray, 0,toDecryptArray.Length);
             tdes.Clear();
             return System.Text.Encoding.UTF8.GetString(resultArray);
         }
