@@ -246,7 +246,7 @@ namespace VelbeNia
 
         public static string Replace(string pOriginalString,string pSearchString,string pReplaceString)
         {
-            return pOriginalString.ToString().Trim().Replace(pSearchString.ToString().Trim(),pReplaceString.ToString().Trim()); 
+            return pOriginalString.Trim().Replace(pSearchString.Trim(),pReplaceString.Trim()); 
         }
 
         # region encrypt
@@ -354,7 +354,6 @@ namespace VelbeNia
         #region decrypt
         public static string Decrypt(string pTextToDecrypt)
 		{
-			string			TextToDecrypt			=	string.Empty;
             string          passphrase              =   string.Empty;
             string          saltvalue               =   string.Empty;
             string          hash_algorithm          =   string.Empty;
@@ -414,11 +413,8 @@ namespace VelbeNia
 				return strReturn;
 
 			}
-			catch(Exception ex)
+			catch(Exception)
 			{
-				string exec;
-				exec=ex.ToString();          
-				exec=exec.ToString();
 				// the stream failed in Read: closing it in finally would run its final block again and throw
 				objcryptostream=null;
 
@@ -458,7 +454,7 @@ namespace VelbeNia
 		{
 			System.Reflection.Assembly objAssm=null;
 			objAssm=System.Reflection.Assembly.GetExecutingAssembly();
-			return objAssm.FullName.ToString();
+			return objAssm.FullName;
 		}
         #endregion
         public string GetServerDateTime()
